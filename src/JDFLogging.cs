@@ -361,7 +361,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         /// When scriptName is empty no name line is written. A non-empty header is joined to the
         /// list message with ". ". The list is written as a separate block after the header lines.
         /// </summary>
-        private void LogScriptHeader(string scriptName, string header, List<Script> scripts, 
+        private void LogScriptHeader(string scriptName, string header, List<IFace.Jdfprocessori.Script> scripts, 
             string description, string additionalDescription = "")
         {
             if(mLogger.GetLoggingEnabled())
@@ -391,17 +391,17 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             }
         }
 
-        public void LogDeletedScript(string scriptName, List<Script> scripts)
+        public void LogDeletedScript(string scriptName, List<IFace.Jdfprocessori.Script> scripts)
         {
             LogScriptHeader(scriptName, mScriptDeletedSeparator, scripts, " Script name:  ");
         }
 
-        public void LogAddedScript(List<Script> scripts)
+        public void LogAddedScript(List<IFace.Jdfprocessori.Script> scripts)
         {
             LogScriptHeader("", "", scripts, " Script name:  ");
         }
 
-        public void LogEnabledScripts(List<string> scriptNames, List<Script> scripts)
+        public void LogEnabledScripts(List<string> scriptNames, List<IFace.Jdfprocessori.Script> scripts)
         {
 
             LogScriptHeader(CreateStringFromList(scriptNames), mScriptEnabledSeparator, scripts, 
@@ -423,13 +423,13 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             return result;
         }
 
-        public void LogDisabledScripts(List<string> scriptNames, List<Script> scripts)
+        public void LogDisabledScripts(List<string> scriptNames, List<IFace.Jdfprocessori.Script> scripts)
         {
             LogScriptHeader(CreateStringFromList(scriptNames), mScriptDisabledSeparator, scripts,
                 " Script name:  ");
         }
 
-        internal void LogMovedScript(string scriptId, MoveMethod method, List<Script> scriptsList,
+        internal void LogMovedScript(string scriptId, MoveMethod method, List<IFace.Jdfprocessori.Script> scriptsList,
             bool isMoveEffective)
         {
             LogScriptHeader(scriptId, mScriptMovedSeparator, scriptsList, 

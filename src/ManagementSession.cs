@@ -287,9 +287,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                 scriptList = new List<string>();
                 do
                 {
-                    // Each id must parse as an absolute URI, otherwise the Uri constructor throws
-                    // and the method aborts.
-                    Uri scriptUri = new Uri(xsltScriptItem.GetId());
+                    // The URI is built from the script's path, which is absolute.
+                    Uri scriptUri = new Uri(GetScriptPath(xsltScriptItem.GetId()));
                     String encodedString = scriptUri.AbsoluteUri;
                     scriptList.Add(encodedString);
                 } while (xsltScriptItem.TryGetNextXsltScript(out xsltScriptItem));
@@ -299,12 +298,12 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             return scriptList;
         }
 
-        public List<Script> GetTransformationScriptList()
+        public List<IFace.Jdfprocessori.Script> GetTransformationScriptList()
         {
             return GetTransformationScriptList(EnabledFilter.All);
         }
 
-        public List<Script> GetEnabledTransformationScriptList()
+        public List<IFace.Jdfprocessori.Script> GetEnabledTransformationScriptList()
         {
             return GetTransformationScriptList(EnabledFilter.Enabled);
         }
@@ -313,13 +312,13 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         /// Result order follows the store order, which is the order that MoveTransformationScript
         /// rewrites.
         /// </summary>
-        public List<Script> GetTransformationScriptList(EnabledFilter enabledFilter)
+        public List<IFace.Jdfprocessori.Script> GetTransformationScriptList(EnabledFilter enabledFilter)
         {
-            var completion = new TaskCompletionSource<List<Script>>();
+            var completion = new TaskCompletionSource<List<IFace.Jdfprocessori.Script>>();
 
             if (mSessionAO.IsScheduled)
             {
-                List<Script> scriptList = new List<Script>();
+                List<IFace.Jdfprocessori.Script> scriptList = new List<IFace.Jdfprocessori.Script>();
                 XsltScript xsltScriptItem;
 
                 if (mXsltPersistentStore.Value.TryGetFirstXsltScript(out xsltScriptItem))
@@ -431,7 +430,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
 
                 try
                 {
-                    List<Script> scriptList = GetTransformationScriptList();
+                    List<IFace.Jdfprocessori.Script> scriptList = GetTransformationScriptList();
                     var index = scriptList.FindIndex(s => s.ScriptId == scriptId);
                     // This holds the last valid index, not the count. With 3 scripts it is 2.
                     int totalScripts = scriptList.Count - 1;
@@ -444,7 +443,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                         {
                            // Up moves the script toward the end of the list. For example, index 1
                            // of 3 goes to 2. A script already at the last index stays where it is.
-                           case MoveMethod.Up:
+                           case MoveMethod.MOVE_UP:
 
                                 if (index < totalScripts)
                                 {
@@ -455,7 +454,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
 
                             // Down moves the script toward the start of the list. A script at
                             // index 0 stays where it is.
-                            case MoveMethod.Down:
+                            case MoveMethod.MOVE_DOWN:
 
                                 if (index > 0)
                                 {
@@ -464,7 +463,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                                 }
                                 break;
 
-                            case MoveMethod.Top:
+                            case MoveMethod.MOVE_TO_TOP:
 
                                 if (index > 0)
                                 {
@@ -473,7 +472,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                                 }
                                 break;
 
-                            case MoveMethod.Bottom:
+                            case MoveMethod.MOVE_TO_BOTTOM:
 
                                 if (index < totalScripts)
                                 {

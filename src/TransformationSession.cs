@@ -223,7 +223,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                                      List<XslCompiledTransform> enabledXslts,
                                      string logId,
                                      ITransformationDoneNotification onDone,
-                                     List<Script> enabledScriptList) {
+                                     List<IFace.Jdfprocessori.Script> enabledScriptList) {
 
             Dus.Trace2("Transform requested by session '" + mClientName + "' started");
 

@@ -149,6 +149,29 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server.XsltStore
         private List<IPersistCoreCallbacks>             mSubscribers;
         private readonly ResourceProperties             mDefaultResourceProperties;
 
+        /// <summary>
+        /// Opens the store on fileName; the file is read when it exists and written back by the
+        /// scheduler once Start runs.
+        /// </summary>
+        public Storage(IActiveObject activeObject, string fileName)
+        {
+            mActiveObject = activeObject;
+            mSubscribers = new List<IPersistCoreCallbacks>();
+            mDefaultResourceProperties = new ResourceProperties()
+            {
+                Backup = BackupType.BACKUP_NONE,
+                Temporary = false,
+                Access = AccessType.ACCESS_SHARED,
+                DynamicList = false
+            };
+            VerifyTypeAdaptors();
+            mTypeAdaptors = new TypeAdaptors(mAttributeValueConvertors);
+            mCore = new PersistCore(fileName, this, mTypeAdaptors, new ResourceAdaptorWrapper(), new AttributeAdaptorWrapper());
+            InitializeResourceFactory();
+            VerifyVersion();
+            mScheduler = new PersistScheduler(mCore, mActiveObject);
+        }
+
         public void Start()
         {
             mScheduler.Start();

@@ -1,0 +1,62 @@
+using System.IO;
+using System.Linq;
+using Ixvera.IFace.Jdfprocessori;
+using Xunit;
+
+namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
+{
+    public class HostTests : ModuleTest
+    {
+        [Fact]
+        public void ModuleStartsServesSessionsAndShutsDown()
+        {
+            IJdfProcessorServer server = Start();
+
+            Assert.NotNull(server);
+            server.RegisterManagementClient("management").Unregister();
+            server.RegisterTransformationClient("transformation").Unregister();
+            server.RegisterLoggingClient("logging").Unregister();
+            Stop();
+            Assert.Null(JdfProcessorServerConnector.Connect());
+            Assert.True(File.Exists(Path.Combine(mRoot, @"bin\xslt_config.xml")));
+        }
+
+        [Fact]
+        public void ScriptsSurviveARestartInOrderWithTheirFlags()
+        {
+            IJdfProcessorManagementSession session = Start().RegisterManagementClient("management");
+            AddScripts(session, "b", "a");
+            session.EnableTransformationScript(new[] { "b" }.ToList(), false);
+            session.GetTransformationScriptList();
+            Stop();
+
+            string store = File.ReadAllText(Path.Combine(mRoot, @"bin\xslt_config.xml"));
+            Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"b\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_FALSE\"", store);
+            Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"a\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_TRUE\"", store);
+            var scripts = Start().RegisterManagementClient("management").GetTransformationScriptList();
+            Assert.Equal(new[] { "b:False", "a:True" }, scripts.Select(s => s.ScriptId + ":" + s.Enabled));
+        }
+
+        [Fact]
+        public void RecoveryMatchesTheStoreToTheScriptsFolder()
+        {
+            AddScripts(Start().RegisterManagementClient("management"), "a", "b", "c");
+            Stop();
+            File.Delete(Path.Combine(ScriptsFolder, "b.xslt"));
+            File.WriteAllText(Path.Combine(ScriptsFolder, "orphan.xslt"), "");
+            Directory.CreateDirectory(Path.Combine(TempFolder, "left"));
+
+            var scripts = Start().RegisterManagementClient("management").GetTransformationScriptList();
+            Assert.Equal(new[] { "a", "c" }, scripts.Select(s => s.ScriptId));
+            Assert.False(File.Exists(Path.Combine(ScriptsFolder, "orphan.xslt")));
+            Assert.False(Directory.Exists(TempFolder));
+            Stop();
+
+            foreach (string file in Directory.GetFiles(ScriptsFolder))
+            {
+                File.Delete(file);
+            }
+            Assert.Empty(Start().RegisterManagementClient("management").GetTransformationScriptList());
+        }
+    }
+}
