@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Ixvera.IFace.Jdfprocessori;
 using Xunit;
 
@@ -27,10 +28,11 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             IJdfProcessorManagementSession session = Start().RegisterManagementClient("management");
             AddScripts(session, "b", "a");
             session.EnableTransformationScript(new[] { "b" }.ToList(), false);
-            session.GetTransformationScriptList();
+            string storeFile = Path.Combine(mRoot, @"bin\xslt_config.xml");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(storeFile) && File.ReadAllText(storeFile).Contains("REM_FALSE"), cTimeout));
             Stop();
 
-            string store = File.ReadAllText(Path.Combine(mRoot, @"bin\xslt_config.xml"));
+            string store = File.ReadAllText(storeFile);
             Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"b\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_FALSE\"", store);
             Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"a\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_TRUE\"", store);
             var scripts = Start().RegisterManagementClient("management").GetTransformationScriptList();
