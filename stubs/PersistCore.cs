@@ -214,7 +214,7 @@ namespace Ixvera.ctlrsvc.Persist.Core
                 int id;
                 if (mAttributes.TryGetValue(attribute.Name.LocalName, out id))
                 {
-                    node.CreateAttribute(new AttributeItem() { Id = id, Value = mTypeAdaptors[id].ToClient(id, attribute.Value) });
+                    node.mAttributes.Add(NewAttribute(new AttributeItem() { Id = id, Value = mTypeAdaptors[id].ToClient(id, attribute.Value) }, node));
                 }
             }
             node.mChildren.AddRange(element.Elements().Select(Load));

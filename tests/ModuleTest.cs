@@ -94,6 +94,16 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             return fileId;
         }
 
+        /// <summary>
+        /// Hands the ticket to the session and waits until it is told the transformation is done.
+        /// </summary>
+        protected static void Transform(IJdfProcessorTransformationSession session, int fileId)
+        {
+            Reply done = new Reply();
+            Assert.True(session.TransformTicketAsynchronous(fileId, "log" + fileId, done));
+            Assert.Equal("done", done.Wait());
+        }
+
         public void Dispose()
         {
             if (mServer != null)

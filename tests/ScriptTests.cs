@@ -102,9 +102,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             Assert.Equal(ValidationResult.Succeeded, session.AddTransformationScript(WriteScript("a", failing: true)));
             string ticket;
             int fileId = HandInTicket(string.Format(cTicket, ""), out ticket);
-            Reply done = new Reply();
-            Assert.True(server.RegisterTransformationClient("input").TransformTicketAsynchronous(fileId, "log", done));
-            done.Wait();
+            Transform(server.RegisterTransformationClient("input"), fileId);
             Assert.Equal(string.Format(cTicket, ""), File.ReadAllText(ticket));
         }
 

@@ -17,13 +17,6 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
         {
         }
 
-        private static void Transform(IJdfProcessorTransformationSession session, int fileId, bool expected = true)
-        {
-            Reply done = new Reply();
-            Assert.Equal(expected, session.TransformTicketAsynchronous(fileId, "log" + fileId, done));
-            Assert.Equal("done", done.Wait());
-        }
-
         [Fact]
         public void EnabledScriptsRunInStoreOrder()
         {
