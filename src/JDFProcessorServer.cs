@@ -125,18 +125,18 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             mSessionAO.Schedule(() =>
             {
                 // Order matters: the store client needs mStorage, and the transformation
-                // management session needs the persist client, store and script manager already
-                // created.
+                // management session needs the persist client, store, script manager and logger
+                // already created.
                 mPersistClient = mSessionAO.CreateInner(new PersistClient());
                 mStorage = mSessionAO.CreateInner(new Storage(mSessionAO, GetPersistentStorePath()));
                 mXsltPersistentStore = mSessionAO.CreateInner(new XsltStoreClient(mSessionAO, mStorage));
                 mScriptManager = mSessionAO.CreateInner(new ScriptManager(GetScriptsPath()));
                 mXslcache = mSessionAO.CreateInner(new XslCache());
-                mManagementSessionForTransformation = mSessionAO.CreateInner(new ManagementSession(mSessionAO, "JdfProcessorTransformationSession", mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslcache));
                 mFileManager = new FileManagerClient(mSessionAO);
                 // Whether logging is enabled is read once, at init, from the persisted settings.
                 mJDFLogger = new JDFLogging(mPersistClient.Value.GetJdfLoggingEnabled());
                 mJDFLogger.WriteStringWith1SeparatorToLog("Initialize JDF logger");
+                mManagementSessionForTransformation = mSessionAO.CreateInner(new ManagementSession(mSessionAO, "JdfProcessorTransformationSession", mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslcache));
                 // The logger subscribes to settings notifications, so later settings changes reach
                 // it without a restart.
                 mPersistClient.Value.SubscribeNotification( mJDFLogger.GetLogger() );
@@ -241,13 +241,13 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
 
         protected override void Disconnect()
         {
-            // This is cleared before the scheduled work runs, so settings requests from this point
-            // on hit the assert in GetSettingsServer.
-            mPersistClient = null;
             TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
             mSessionAO.Schedule(() =>
             {
                 Dus.Trace2("Disconnect JDFProcessor Module");
+                // Cleared on the active object, so settings requests queued after this one hit the
+                // assert in GetSettingsServer.
+                mPersistClient = null;
                 mFileManager.Disconnect();
                 completion.SetResult(true);
             });

@@ -545,7 +545,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             if (mSessionAO.IsScheduled)
             {
                 var scripts = GetTransformationScriptList();
-                // With no scripts, neither Succeeded nor Failed is called on the reply handler.
+                // With no scripts there is nothing to export, and the reply handler hears Failed.
                 if (scripts.Count > 0)
                 {
                     bool ret = false;
@@ -555,6 +555,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                     else
                         replyHandler.Failed();
                 }
+                else
+                    replyHandler.Failed();
             }
             else
             {

@@ -208,6 +208,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             {
                 Dus.Trace2($"Exception {ex}, when try to enumerate script", Dus.cDusDomain);
                 CleanIntermediateFile(scriptsDescriptionPath);
+                result = false;
             }
 
             return string.Empty;

@@ -80,7 +80,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
 
         /// <summary>
         /// Returns an empty string when there is no file manager or no file for this id. The file
-        /// stays open in mFileManagerFile until the local copy succeeds.
+        /// stays open in mFileManagerFile until SaveTicketLocally ends.
         /// </summary>
         private string RetrieveTicketFileName(int fileId) {
             string ticketFilename = "";
@@ -159,6 +159,10 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
             }
             catch (Exception e) {
                 Dus.Trace2("Exception during SaveTicketLocally. " + e.ToString());
+            }
+            finally {
+                // Also releases a ticket that failed validation or the copy.
+                mFileManagerFile?.Dispose();
             }
 
             return mWorkingFileLocation;
@@ -337,6 +341,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                 else {
                     mJDFLogger?.WriteStringWithSeparatorToLog("Transformation not performed because measurement chart detected");
                     Dus.Trace2("Transformation not performed because measurement chart detected");
+                    CleanFolder(mWorkingFolder.Value);
                 }
             }
             Dus.Trace2("Transform requested by session '" + mClientName + "' completed");

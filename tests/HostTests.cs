@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Ixvera.Ctlrsvc.JDFProcessor.Server.XsltStore;
+using Ixvera.ctlrsvc.Persist.Core;
 using Ixvera.IFace.Jdfprocessori;
 using Xunit;
 
@@ -37,6 +39,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"a\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_TRUE\"", store);
             var scripts = Start().RegisterManagementClient("management").GetTransformationScriptList();
             Assert.Equal(new[] { "b:False", "a:True" }, scripts.Select(s => s.ScriptId + ":" + s.Enabled));
+            ITypeAdaptor enabledFlag = Storage.mAttributeValueConvertors[Storage.Attributes.ATTR_XSLT_SCRIPT_ENABLED];
+            Assert.Equal("REM_TRUE", enabledFlag.GetDefault("1"));
         }
 
         [Fact]

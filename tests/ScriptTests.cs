@@ -110,6 +110,9 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
         public void ExportZipsTheScriptsWithTheirDescription()
         {
             IJdfProcessorManagementSession session = Start().RegisterManagementClient("management");
+            Reply none = new Reply();
+            session.ExportTransformationScripts(Path.Combine(mRoot, "none.zip"), none);
+            Assert.Null(none.Wait());
             AddScripts(session, "a", "b");
             session.EnableTransformationScript(new List<string>() { "b" }, false);
             string zip = Path.Combine(mRoot, "export.zip");
@@ -124,6 +127,9 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
                 Assert.Contains("<ScriptId>b</ScriptId>\r\n    <Enabled>false</Enabled>", description.Replace(Environment.NewLine, "\r\n"));
             }
             Assert.False(File.Exists(Path.Combine(ScriptsFolder, "ScriptDescription.xml")));
+            Reply failed = new Reply();
+            session.ExportTransformationScripts(Path.Combine(mRoot, "missing", "export.zip"), failed);
+            Assert.Null(failed.Wait());
         }
 
         [Fact]

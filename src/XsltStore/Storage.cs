@@ -781,7 +781,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server.XsltStore
                 return tuple.Item2;
             }
 
-            public string GetDefault(string hint = "")
+            public virtual string GetDefault(string hint = "")
             {
                 return mDefault.ToString();
             }
@@ -797,10 +797,10 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server.XsltStore
 
             /// <summary>
             /// An empty hint uses the base default. The hint "1" gives the REM_TRUE label, and any
-            /// other text gives the REM_FALSE label. This method hides the base method rather than
-            /// overriding it, so a call through ITypeAdaptor may not reach it.
+            /// other text gives the REM_FALSE label. It overrides the base method, so a call through
+            /// ITypeAdaptor reaches it.
             /// </summary>
-            public string GetDefault(string hint = "")
+            public override string GetDefault(string hint = "")
             {
                 string retVal;
                 if (string.IsNullOrEmpty(hint))
