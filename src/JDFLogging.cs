@@ -262,7 +262,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                         {
                             // The archive is saved only when there are files, so no empty zip is
                             // written.
-                            if (fileNames.ToArray().Length != 0)
+                            if (fileNames.Count != 0)
                             {
                                 zip.AddFiles(fileNames.ToArray(), "");
                                 zip.Save(archiveName);

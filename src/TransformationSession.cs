@@ -175,7 +175,6 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         private bool ValidateInputTicket(string fileName) {
             bool ticketIsValid = true;
             try {
-                var doc = new XDocument();
                 XDocument.Load(fileName);
             }
             catch (XmlException e) {

@@ -48,8 +48,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
     }
 
     /// <summary>
-    /// Persistent, ordered list of stylesheet ids with enabled flags, stored under root child
-    /// resource 1.
+    /// Persistent, ordered list of stylesheet ids with enabled flags, stored under the root's
+    /// RES_LIST_XSLT_SCRIPTS resource.
     /// </summary>
     public class XsltStoreClient {
         readonly IActiveObject mSessionAO;
@@ -74,11 +74,11 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         /// </summary>
         private void VerifyRootXsltList() {
             bool found = true;
-            if (!mStorage.Value.getRoot().HasChildResource(1)) {
-                mStorage.Value.getRoot().CreateChildResource(1, mDynamicListProperties, ref found);
+            if (!mStorage.Value.getRoot().HasChildResource((int)Storage.Resources.RES_LIST_XSLT_SCRIPTS)) {
+                mStorage.Value.getRoot().CreateChildResource((int)Storage.Resources.RES_LIST_XSLT_SCRIPTS, mDynamicListProperties, ref found);
                 Dus.Assert(found, "Unable to create RES_LIST_XSLT_SCRIPTS");
             }
-            mXsltScriptList = mStorage.Value.getRoot().GetChildResource(1, ref found);
+            mXsltScriptList = mStorage.Value.getRoot().GetChildResource((int)Storage.Resources.RES_LIST_XSLT_SCRIPTS, ref found);
             Dus.Assert(found, "Missing: RES_LIST_XSLT_SCRIPTS detected");
         }
 
@@ -97,10 +97,9 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         public bool RemoveXsltScript(string id) {
             bool removed = false;
             IPersistDomNode xsltScriptResource;
-            // Attribute 1 is matched against the id. When ids are duplicated, only the one
-            // resource returned by the lookup is removed.
-            if (TryGetXsltScriptResource(1, id, out xsltScriptResource)) {
-                XsltScript xsltScript = new XsltScript(xsltScriptResource, mXsltScriptList, mStorage.Value);
+            // The script id attribute is matched against the id. When ids are duplicated, only
+            // the one resource returned by the lookup is removed.
+            if (TryGetXsltScriptResource((int)Storage.Attributes.ATTR_XSLT_SCRIPT_ID, id, out xsltScriptResource)) {
                 mXsltScriptList.RemoveChildResource(xsltScriptResource);
                 removed = true;
                 Dus.Trace2("XSLT script removed: [" + id + "]");
@@ -128,7 +127,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         public bool TryGetXsltScript(string id, out XsltScript xsltScript) {
             xsltScript = null;
             IPersistDomNode xsltScriptResource;
-            if (TryGetXsltScriptResource(1, id, out xsltScriptResource)) {
+            if (TryGetXsltScriptResource((int)Storage.Attributes.ATTR_XSLT_SCRIPT_ID, id, out xsltScriptResource)) {
                 xsltScript = new XsltScript(xsltScriptResource, mXsltScriptList, mStorage.Value);
                 return true;
             }

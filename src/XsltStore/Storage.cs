@@ -440,7 +440,6 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server.XsltStore
                 get
                 {
                     Dus.Assert(Enum.IsDefined(typeof(Attributes), attribute), string.Format("Unknown attribute [{0}]", attribute));
-                    ITypeAdaptor retVal = mAttributeValueConvertors[(Attributes)attribute];
                     return mAttributeValueConvertors[(Attributes)attribute];
                 }
             }
