@@ -72,7 +72,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         {
             private FileManagerClient mParent;
             private IFile mFile;
-            private int mfileID;
+            private int mFileID;
             private bool mFileIsOpen;
             private OpenMode mOpenMode;
 
@@ -80,16 +80,16 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             {
                 mFileIsOpen = false;
                 mParent = parent;
-                // With no parent or no connection mFile stays null and mfileID stays 0.
-                mFile = mParent?.mFileManager?.CreateFile(type, out mfileID);
+                // With no parent or no connection mFile stays null and mFileID stays 0.
+                mFile = mParent?.mFileManager?.CreateFile(type, out mFileID);
             }
 
             internal FileManagerFile(FileManagerClient parent, int fileid)
             {
                 mFileIsOpen = false;
                 mParent = parent;
-                mfileID = fileid;
-                mFile = mParent?.mFileManager?.GetFile(mfileID);
+                mFileID = fileid;
+                mFile = mParent?.mFileManager?.GetFile(mFileID);
             }
 
             ~FileManagerFile()
@@ -113,12 +113,12 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                     {
                         mOpenMode = mode;
                         Dus.Assert(mFile.OpenFile(mOpenMode, out fileName),
-                            string.Format("Unable to open file with ID {0}", mfileID));
+                            string.Format("Unable to open file with ID {0}", mFileID));
                         // Set only after the open succeeded, so Close and Dispose never close a
                         // file that was not opened.
                         mFileIsOpen = true;
                         Dus.Trace2((string.Format("File with id [{0}] with openmode [{1}] opened",
-                            mfileID, mOpenMode.ToString()
+                            mFileID, mOpenMode.ToString()
                         )));
                     }
                     catch (Exception ex)
@@ -143,14 +143,14 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                     mFileIsOpen = false;
 
                     Dus.Trace2((string.Format("File with id [{0}] openmode [{1}] closed",
-                        mfileID, mOpenMode.ToString()
+                        mFileID, mOpenMode.ToString()
                     )));
                 }
             }
 
             public void IncrementFilePersistency()
             {
-                mParent.mFileManager.IncrementFilePersistency(mfileID);
+                mParent.mFileManager.IncrementFilePersistency(mFileID);
             }
 
             /// <summary>
@@ -158,7 +158,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             /// </summary>
             public int getFileManagerFileID()
             {
-                return mfileID;
+                return mFileID;
             }
 
 

@@ -25,7 +25,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         private readonly string mJDFTransformationLogFileName = "JDFLog.trc";
         private readonly int mSeparatorLength = 120;
         private readonly string mEmptyFiller = "   ";
-        private readonly char mTrayFiller = '-';
+        private readonly char mSemiSeparatorFiller = '-';
         private static Dictionary<MoveMethod, string> mMoveMethod = new Dictionary<MoveMethod, string>()
         {
             { MoveMethod.MOVE_DOWN, "Down"}, { MoveMethod.MOVE_TO_BOTTOM, "To bottom" },
@@ -121,7 +121,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
 
         private string CreateSemiSeparator()
         {            
-            return CreateSeparator("",mTrayFiller);
+            return CreateSeparator("",mSemiSeparatorFiller);
         }
 
         public void AddStringToLogInfo(string logInfo)
@@ -133,7 +133,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             }
         }
 
-        private void WriteTicket(string contains, string separator)
+        private void WriteTicket(string contents, string separator)
         {
             if (mLogger.GetLoggingEnabled())
             {
@@ -151,7 +151,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                 // Contents must be well-formed XML; a parse error propagates to the caller, which
                 // in WriteTransformationInfo is traced and the ticket is not logged. The header
                 // has already been cleared by then.
-                XDocument doc = XDocument.Parse(contains);
+                XDocument doc = XDocument.Parse(contents);
                 log.Add(doc.ToString());
                 mLogger.WriteLogToDisk(log);
             }

@@ -21,7 +21,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         readonly IActiveObject mSessionAO = ActiveObjectFactory.CreateActiveObject();
         private Inner<Storage> mStorage;
         private Inner<XsltStoreClient> mXsltPersistentStore;
-        private Inner<XslCache> mXslcache;
+        private Inner<XslCache> mXslCache;
         private Inner<ScriptManager> mScriptManager;
         private Inner<ManagementSession> mManagementSessionForTransformation;
         private Inner<PersistClient> mPersistClient;
@@ -45,7 +45,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                 Dus.Trace2("Management Client name = [" + name + "]");
                 // Each call gets a new ManagementSession that shares the module's single store,
                 // script manager, cache and logger instances.
-                completion.SetResult(new ManagementSession(mSessionAO, name, mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslcache));
+                completion.SetResult(new ManagementSession(mSessionAO, name, mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslCache));
             });
             return completion.Task.Result;
         }
@@ -131,12 +131,12 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                 mStorage = mSessionAO.CreateInner(new Storage(mSessionAO, GetPersistentStorePath()));
                 mXsltPersistentStore = mSessionAO.CreateInner(new XsltStoreClient(mSessionAO, mStorage));
                 mScriptManager = mSessionAO.CreateInner(new ScriptManager(GetScriptsPath()));
-                mXslcache = mSessionAO.CreateInner(new XslCache());
+                mXslCache = mSessionAO.CreateInner(new XslCache());
                 mFileManager = new FileManagerClient(mSessionAO);
                 // Whether logging is enabled is read once, at init, from the persisted settings.
                 mJDFLogger = new JDFLogging(mPersistClient.Value.GetJdfLoggingEnabled());
                 mJDFLogger.WriteStringWith1SeparatorToLog("Initialize JDF logger");
-                mManagementSessionForTransformation = mSessionAO.CreateInner(new ManagementSession(mSessionAO, "JdfProcessorTransformationSession", mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslcache));
+                mManagementSessionForTransformation = mSessionAO.CreateInner(new ManagementSession(mSessionAO, "JdfProcessorTransformationSession", mPersistClient, mXsltPersistentStore, mScriptManager, mJDFLogger, mXslCache));
                 // The logger subscribes to settings notifications, so later settings changes reach
                 // it without a restart.
                 mPersistClient.Value.SubscribeNotification( mJDFLogger.GetLogger() );
@@ -192,19 +192,19 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                     // Removals are collected first and applied after the walk, so the linked walk
                     // through the store is never changed while it runs.
                     List<string> removeFromStore = new List<string>();
-                    XsltScript xstlScriptInStore;
-                    if (mXsltPersistentStore.Value.TryGetFirstXsltScript(out xstlScriptInStore))
+                    XsltScript xsltScriptInStore;
+                    if (mXsltPersistentStore.Value.TryGetFirstXsltScript(out xsltScriptInStore))
                     {
                         do
                         {
-                            string id = xstlScriptInStore.GetId();
+                            string id = xsltScriptInStore.GetId();
                             // Matching is by the full path from GetScriptPath. This holds only if
                             // that path is built the same way RetrieveScriptsFromDisk lists files.
                             if (!listOfScriptsInFolder.Contains(scriptManager.GetScriptPath(id)))
                             {
                                 removeFromStore.Add(id);
                             }
-                        } while (xstlScriptInStore.TryGetNextXsltScript(out xstlScriptInStore));
+                        } while (xsltScriptInStore.TryGetNextXsltScript(out xsltScriptInStore));
                     }
                     foreach (string id in removeFromStore)
                     {

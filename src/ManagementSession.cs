@@ -94,14 +94,14 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         /// </summary>
         private bool ValidateTransformationScript(string scriptFilename)
         {
-            var validatetScript = false;
+            var scriptIsValid = false;
             try
             {
                 XslCache temporaryXslCacheItem = new XslCache();
                 var xslCompiledTransformItem = temporaryXslCacheItem.Add("tempId", scriptFilename);
                 if (xslCompiledTransformItem != null)
                 {
-                    validatetScript = true;
+                    scriptIsValid = true;
                     Proglibs.Dus.Dus.Trace2($"Xslt script {scriptFilename} is valid", "DUS");
                 }
 
@@ -110,7 +110,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
             {
                 Proglibs.Dus.Dus.Trace2($"Invalid XSL document {scriptFilename}. Exception {ex.ToString()}", "DUS");
             }
-            return validatetScript;
+            return scriptIsValid;
         }
         #endregion
 
@@ -433,7 +433,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                     List<IFace.Jdfprocessori.Script> scriptList = GetTransformationScriptList();
                     var index = scriptList.FindIndex(s => s.ScriptId == scriptId);
                     // This holds the last valid index, not the count. With 3 scripts it is 2.
-                    int totalScripts = scriptList.Count - 1;
+                    int lastIndex = scriptList.Count - 1;
                     bool modified = false;
 
 
@@ -445,7 +445,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
                            // of 3 goes to 2. A script already at the last index stays where it is.
                            case MoveMethod.MOVE_UP:
 
-                                if (index < totalScripts)
+                                if (index < lastIndex)
                                 {
                                     scriptList.Move(index, index + 1);
                                     modified = true;
@@ -474,11 +474,11 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
 
                             case MoveMethod.MOVE_TO_BOTTOM:
 
-                                if (index < totalScripts)
+                                if (index < lastIndex)
                                 {
                                     // Bottom moves the script to the last index, 2 when there are
                                     // 3 scripts.
-                                    scriptList.Move(index, totalScripts);
+                                    scriptList.Move(index, lastIndex);
                                     modified = true;
                                 }
                                 break;

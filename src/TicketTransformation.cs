@@ -10,11 +10,11 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server
         /// An empty list writes nothing and leaves any existing file as it is. The result is true
         /// in every case.
         /// </summary>
-        private static bool WriteFile(List<string> contains, string fileName)
+        private static bool WriteFile(List<string> contents, string fileName)
         {
-            if (contains.Count > 0)
+            if (contents.Count > 0)
             {
-                string fileContent = ListToString(contains);
+                string fileContent = ListToString(contents);
                 // false means overwrite, so an existing output file is replaced, not appended to.
                 StreamWriter wr = new StreamWriter(fileName, false);
                 wr.Write(fileContent);

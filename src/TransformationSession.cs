@@ -125,7 +125,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         /// empty string as "do not transform".
         /// </summary>
         private string SaveTicketLocally(int fileId) {
-            string mWorkingFileLocation = "";
+            string workingFileLocation = "";
             mWorkingFolder.Value = "";
             mWorkingFileName.Value = "";
             try {
@@ -136,15 +136,15 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                     RetrieveInputFileName(fileId) &&
                     ValidateInputTicket(mInputTicketFileName.Value)) {
                     // (e.g. first_0.jdf)
-                    mWorkingFileLocation = Path.Combine(mWorkingFolder.Value,
+                    workingFileLocation = Path.Combine(mWorkingFolder.Value,
                                                         mWorkingFileName.Value + "_0" + mWorkingFileExt.Value);
 
                     try {
-                        File.Copy(mInputTicketFileName.Value, mWorkingFileLocation);
+                        File.Copy(mInputTicketFileName.Value, workingFileLocation);
                         mFileManagerFile?.Close();
-                        mJDFLogger?.WriteTransformationInfo(mWorkingFileLocation, true);
+                        mJDFLogger?.WriteTransformationInfo(workingFileLocation, true);
                         Dus.Trace2("Saved input ticket locally to " +
-                                   mWorkingFileLocation);
+                                   workingFileLocation);
                     }
                     catch (Exception e) {
                         Dus.Trace2("Exception " +
@@ -152,8 +152,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                                    ", when try to copy file from " +
                                    mInputTicketFileName.Value +
                                    " to " +
-                                   mWorkingFileLocation);
-                        mWorkingFileLocation = "";
+                                   workingFileLocation);
+                        workingFileLocation = "";
                     }
                 }
             }
@@ -165,7 +165,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                 mFileManagerFile?.Dispose();
             }
 
-            return mWorkingFileLocation;
+            return workingFileLocation;
         }
 
         /// <summary>
@@ -238,10 +238,10 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
 
             mJDFLogger?.AddStringToLogInfo("Document ID = " + logId);
 
-            string mWorkingFileLocation = SaveTicketLocally(fileId);
+            string workingFileLocation = SaveTicketLocally(fileId);
 
-            if (mWorkingFileLocation.Length > 0) {
-                XPathDocument srcDoc = new XPathDocument(mWorkingFileLocation);
+            if (workingFileLocation.Length > 0) {
+                XPathDocument srcDoc = new XPathDocument(workingFileLocation);
                 XPathNavigator srcDocNav = srcDoc.CreateNavigator();
                 XmlNamespaceManager srcDocNavNsMgr = new XmlNamespaceManager(srcDocNav.NameTable);
                 srcDocNavNsMgr.AddNamespace("jdf", "http://www.CIP4.org/JDFSchema_1_1");
@@ -277,7 +277,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
 
                             // This only advances after a successful write, so on error srcDoc is
                             // reloaded from the last good file.
-                            mWorkingFileLocation = outputTicketFilename;
+                            workingFileLocation = outputTicketFilename;
 
                         }
                         catch (XsltException e) {
@@ -295,7 +295,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                             // Reloading the output checks that it parses as XML and also feeds it
                             // to the next stylesheet. currentIndex only advances when that
                             // succeeds.
-                            srcDoc = new XPathDocument(mWorkingFileLocation);
+                            srcDoc = new XPathDocument(workingFileLocation);
                             mJDFLogger?.WriteTransformationInfo(outputTicketFilename, false);
                             currentIndex++;
                         }
@@ -367,8 +367,8 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
             try {
                 if (Directory.Exists(folder)) {
                     Dus.Trace2("Clean [" + folder + "]");
-                    DirectoryInfo divInfo = new DirectoryInfo(folder);
-                    divInfo.Delete(true);
+                    DirectoryInfo directoryInfo = new DirectoryInfo(folder);
+                    directoryInfo.Delete(true);
                 }
             }
             catch (Exception e) {

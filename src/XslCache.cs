@@ -27,10 +27,10 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
         }
 
         public XslCompiledTransform Add(string xslId, string xslFilename) {
-            bool entryRetrived = false;
+            bool entryRetrieved = false;
 
             if (mCompiledXslCache.ContainsKey(xslId)) {
-                entryRetrived = true;
+                entryRetrieved = true;
             }
             else {
                 try {
@@ -53,13 +53,13 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Server {
                     compiledXsl.Transform(xDocNav, dummyWriter);
 
                     mCompiledXslCache.Add(xslId, compiledXsl);
-                    entryRetrived = true;
+                    entryRetrieved = true;
                 }
                 catch (Exception e) {
                     Dus.Trace2(e.ToString());
                 }
             }
-            if (entryRetrived) {
+            if (entryRetrieved) {
                 return mCompiledXslCache[xslId];
             }
             else {
