@@ -21,7 +21,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             server.RegisterLoggingClient("logging").Unregister();
             Stop();
             Assert.Null(JdfProcessorServerConnector.Connect());
-            Assert.True(File.Exists(Path.Combine(mRoot, @"bin\xslt_config.xml")));
+            Assert.True(File.Exists(StoreFile));
         }
 
         [Fact]
@@ -30,11 +30,10 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
             IJdfProcessorManagementSession session = Start().RegisterManagementClient("management");
             AddScripts(session, "b", "a");
             session.EnableTransformationScript(new[] { "b" }.ToList(), false);
-            string storeFile = Path.Combine(mRoot, @"bin\xslt_config.xml");
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(storeFile) && File.ReadAllText(storeFile).Contains("REM_FALSE"), cTimeout));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(StoreFile) && File.ReadAllText(StoreFile).Contains("REM_FALSE"), cTimeout));
             Stop();
 
-            string store = File.ReadAllText(storeFile);
+            string store = File.ReadAllText(StoreFile);
             Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"b\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_FALSE\"", store);
             Assert.Contains("ATTR_XSLT_SCRIPT_ID=\"a\" ATTR_XSLT_SCRIPT_ENABLED=\"REM_TRUE\"", store);
             var scripts = Start().RegisterManagementClient("management").GetTransformationScriptList();

@@ -43,6 +43,7 @@ namespace Ixvera.Ctlrsvc.JDFProcessor.Tests
 
         protected string ScriptsFolder { get { return Path.Combine(mRoot, @"XSLT\scripts"); } }
         protected string TempFolder { get { return Path.Combine(mRoot, @"XSLT\temp"); } }
+        protected string StoreFile { get { return Path.Combine(mRoot, @"bin\xslt_config.xml"); } }
         protected string JdfLog { get { return Path.Combine(mRoot, "Logs", "JDF", "JDFLog.trc"); } }
 
         protected IJdfProcessorServer Start()
