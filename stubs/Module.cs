@@ -9,10 +9,6 @@ namespace Ixvera.IFace.Pri2
     {
         private string mConfirmedPhase;
 
-        protected Module()
-        {
-        }
-
         protected abstract void Register();
         protected abstract void Init();
         protected abstract void Connect();
